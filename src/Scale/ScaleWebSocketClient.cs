@@ -15,8 +15,6 @@ using AppContext = ScaleTool.Core.AppContext;
 
 namespace ScaleTool.Scale
 {
-    public enum WsState { Connecting, Connected, Disconnected, Reconnecting }
-
     public class ScaleWebSocketClient
     {
         private WebSocket4Net.WebSocket _ws;
