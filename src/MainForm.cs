@@ -692,7 +692,7 @@ namespace ScaleTool
             this.pnlNav.Controls.Add(this.btnNavLogs);
             this.pnlNav.Controls.Add(this.lblNavUser);
             this.pnlNav.Dock = DockStyle.Left;
-            this.pnlNav.Width = 160;
+            this.pnlNav.Size = new Size(160, 650);
             // 
             // picNavLogo
             // 

@@ -53,8 +53,8 @@ namespace ScaleTool
             {
                 string exePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 // 删除旧版注册项（如果有）
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Run", true))
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
+                    @"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
                     if (key != null)
                     {
