@@ -24,6 +24,7 @@ namespace ScaleTool.Print
         /// it starts already completed.
         /// </summary>
         private Task _queue = Task.FromResult(0);     // 任务串行队列
+        private bool _stopped;
 
         public WsState State { get; private set; } = WsState.Disconnected;
         public bool Registered { get; private set; }
@@ -73,11 +74,16 @@ namespace ScaleTool.Print
             // before Connect, because registration reads it.
             _host = new LodopHost();
             await RefreshLodopAsync();
-            _client.Connect();
+            // 检测打印控件要十几秒，这期间窗口可能已退出登录或退出：停了就不再连。
+            if (!_stopped)
+            {
+                _client.Connect();
+            }
         }
 
         public void Stop()
         {
+            _stopped = true;
             _client.Stop();
         }
 
