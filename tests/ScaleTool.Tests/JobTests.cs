@@ -59,12 +59,7 @@ namespace ScaleTool.Tests
                 try { body(form); }
                 finally
                 {
-                    if (!form.IsDisposed)
-                    {
-                        // 等秤通道客户端建好再退出，否则它在窗口关掉后才建起来，会一直重连。
-                        Ui.Until(() => Priv.Get(form, "_wsClient") != null);
-                        Priv.Call(form, "ExitApp");
-                    }
+                    if (!form.IsDisposed) Priv.Call(form, "ExitApp");
                 }
             });
         }
