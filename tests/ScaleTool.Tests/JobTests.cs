@@ -428,6 +428,7 @@ namespace ScaleTool.Tests
         [Fact]
         public void ComputerPrinting_RegistersRunsJobReportsAndLists()
         {
+            Storage.Set("print_station_name", null);
             using (var api = LoginApi())
             using (var server = new FakeSocketServer(9000))
             {
