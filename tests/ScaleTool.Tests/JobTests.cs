@@ -47,6 +47,18 @@ namespace ScaleTool.Tests
             Priv.PendingForm = null;
         }
 
+        /// <summary>未登录状态下打开登录窗，交给 body。</summary>
+        internal static void WithLoginForm(FakeApi api, Action<LoginForm> body)
+        {
+            Ui.Run(() =>
+            {
+                Reset(api);
+                var login = new LoginForm();
+                login.Show();
+                body(login);
+            });
+        }
+
         /// <summary>已登录状态下打开主窗口，body 跑完后从托盘菜单的「退出」关掉它。</summary>
         internal static void WithMainForm(FakeApi api, Action<MainForm> body)
         {
@@ -114,11 +126,8 @@ namespace ScaleTool.Tests
         {
             using (var api = LoginApi(new { name = "张三", supermarket_name = "星禾超市", token = "tok-1", roles = new[] { "店长" } }))
             {
-                Ui.Run(() =>
+                WithLoginForm(api, login =>
                 {
-                    Reset(api);
-                    var login = new LoginForm();
-                    login.Show();
                     Login(login, "13800000001", "secret");
                     Ui.Until(() => Priv.PendingForm != null);
 
@@ -143,11 +152,8 @@ namespace ScaleTool.Tests
         {
             using (var api = LoginApi(new { name = "李四", supermarket_name = "星禾超市", token = "tok-2", roles = new[] { "收银员" } }))
             {
-                Ui.Run(() =>
+                WithLoginForm(api, login =>
                 {
-                    Reset(api);
-                    var login = new LoginForm();
-                    login.Show();
                     Ui.Click(login.Controls.OfType<Button>().Single(b => b.Text == "账号登录"));
                     Ui.Find<TextBox>(login, "txtUsername").Text = " 李四 ";
                     Ui.Find<TextBox>(login, "txtNamePassword").Text = "secret";
@@ -173,11 +179,8 @@ namespace ScaleTool.Tests
                 new { name = "张三", supermarket_name = "星禾超市", token = "tok-a", roles = new[] { "店长", "收银员" }, supermarket_logo = "{base}/logo.png" },
                 new { name = "张三", supermarket_name = "星禾生鲜", token = "tok-b", roles = new[] { "店员" }, supermarket_logo = "" }))
             {
-                Ui.Run(() =>
+                WithLoginForm(api, login =>
                 {
-                    Reset(api);
-                    var login = new LoginForm();
-                    login.Show();
                     // 第一次关掉选择框：登录窗还能用；第二次点第二张卡片。
                     Ui.OnDialog(f => f is AccountSelectForm, dlg => { dlg.Close(); return true; });
                     Login(login, "13800000001", "secret");

@@ -62,11 +62,8 @@ namespace ScaleTool.Tests
         {
             using (var api = new FakeApi(r => "{\"code\":0,\"msg\":\"密码错误\",\"data\":null}"))
             {
-                Ui.Run(() =>
+                JobTests.WithLoginForm(api, login =>
                 {
-                    JobTests.Reset(api);
-                    var login = new LoginForm();
-                    login.Show();
                     var error = Ui.Find<Label>(login, "lblError");
                     var cases = new[] { "", "p", "请填写手机号", "1380000000", "p", "手机号格式不正确", "13800000001", "", "请填写密码" };
                     for (int i = 0; i < cases.Length; i += 3)
