@@ -92,7 +92,7 @@ namespace ScaleTool
                 Text = account.name ?? "",
                 Font = new System.Drawing.Font("Microsoft YaHei", 10F, System.Drawing.FontStyle.Bold),
                 ForeColor = System.Drawing.Color.FromArgb(42, 47, 69),
-                Location = new System.Drawing.Point(5, 75),
+                Location = new System.Drawing.Point(5, 72),
                 Size = new System.Drawing.Size(CardSize.Width - 10, 18),
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
                 Cursor = System.Windows.Forms.Cursors.Hand
@@ -103,7 +103,7 @@ namespace ScaleTool
                 Text = account.supermarket_name ?? "",
                 Font = new System.Drawing.Font("Microsoft YaHei", 8F),
                 ForeColor = System.Drawing.Color.FromArgb(80, 85, 100),
-                Location = new System.Drawing.Point(5, 93),
+                Location = new System.Drawing.Point(5, 90),
                 Size = new System.Drawing.Size(CardSize.Width - 10, 15),
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
                 Cursor = System.Windows.Forms.Cursors.Hand

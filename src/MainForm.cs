@@ -520,10 +520,10 @@ namespace ScaleTool
 
         private void dgvLogs_CellClick(object sender, DataGridViewCellEventArgs e)
         {
-            // Grid rows and _displayedEntries are filled in the same order, so a row index maps
-            // directly to its entry; clicks on the header (index -1) are ignored.
+            // Each row carries its entry in Tag, so a row still opens its own entry after the grid
+            // is sorted by a column header; clicks on the header (index -1) are ignored.
             if (e.RowIndex < 0 || e.RowIndex >= _displayedEntries.Count) return;
-            using (var dlg = new LogDetailForm(_displayedEntries[e.RowIndex]))
+            using (var dlg = new LogDetailForm((LogEntry)dgvLogs.Rows[e.RowIndex].Tag))
                 dlg.ShowDialog(this);
         }
 
@@ -585,6 +585,7 @@ namespace ScaleTool
                     log.Start.ToString("yyyy-MM-dd HH:mm:ss"),
                     log.ScaleName, result, detail
                 });
+                dgvLogs.Rows[row].Tag = log;
                 dgvLogs.Rows[row].Cells["colLogResult"].Style.ForeColor = rc;
                 dgvLogs.Rows[row].Cells["colLogResult"].Style.Font = new Font("Microsoft YaHei", 10F, FontStyle.Bold);
             }
@@ -632,8 +633,9 @@ namespace ScaleTool
 
         private void InitializeComponent()
         {
-            trayIcon = new NotifyIcon();
-            trayMenu = new ContextMenuStrip();
+            components = new System.ComponentModel.Container();
+            trayIcon = new NotifyIcon(components);
+            trayMenu = new ContextMenuStrip(components);
             pnlNav = new Panel{};
             picNavLogo = new PictureBox{};
             lblNavTitle = new Label{};

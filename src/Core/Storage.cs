@@ -13,8 +13,9 @@ namespace ScaleTool.Core
 
         /// <summary>
         /// A missing, blank or corrupt file reads as empty settings, so every key returns null.
+        /// For a write, a file that cannot be read throws instead, so the save does not wipe it.
         /// </summary>
-        private static JObject Load()
+        private static JObject Load(bool forWrite = false)
         {
             try
             {
@@ -29,7 +30,7 @@ namespace ScaleTool.Core
                 }
                 return JObject.Parse(text);
             }
-            catch
+            catch (Exception e) when (!forWrite || e is JsonException)
             {
                 return new JObject();
             }
@@ -90,7 +91,7 @@ namespace ScaleTool.Core
         /// </summary>
         private static void WriteField(string key, string value)
         {
-            var obj = Load();
+            var obj = Load(true);
             if (value == null)
             {
                 obj.Remove(key);

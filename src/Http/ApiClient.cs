@@ -47,9 +47,16 @@ namespace ScaleTool.Http
                 // ContentLength must be the byte count, not the string length; for example, "价" is
                 // 3 bytes in UTF-8.
                 request.ContentLength = bytes.Length;
-                using (var stream = request.GetRequestStream())
+                try
                 {
-                    stream.Write(bytes, 0, bytes.Length);
+                    using (var stream = request.GetRequestStream())
+                    {
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
+                }
+                catch (WebException e)
+                {
+                    throw new ApiException(-1, e.Message);
                 }
             }
             else

@@ -70,7 +70,7 @@ var AS_NAME_REMOTES = [
   { field: 'before_balance', names: ['上次欠款（/余额）：', '上次欠款：', '上次余额：'] },
   { field: 'cumulative_money', names: ['累计欠款（/余额）：', '累计欠款：', '累计余额：'] },
   { field: 'balance', names: ['总欠款（/余额）：', '总欠款：', '总余额：'] },
-  { field: 'local_money', names: ['本单欠款：', '本单欠款：', '本单余额：'] }
+  { field: 'local_money', names: ['本单欠款（/余额）：', '本单欠款：', '本单余额：'] }
 ];
 function repalceName(lodop_command, template_vars) {
   var str = JSON.stringify(lodop_command);

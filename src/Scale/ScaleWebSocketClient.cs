@@ -176,10 +176,10 @@ namespace ScaleTool.Scale
             {
                 foreach (var g in (JArray)goodsToken)
                 {
-                    // Items that fail to deserialize are silently skipped, so the task may hold
+                    // Items that fail to deserialize are skipped and logged, so the task may hold
                     // fewer goods than the logged count.
                     try { goods.Add(g.ToObject<ScaleGoodsItem>()); }
-                    catch { }
+                    catch (Exception ex) { WriteSysLog("商品解析失败，跳过: " + ex.Message); }
                 }
             }
 

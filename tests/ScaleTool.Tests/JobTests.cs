@@ -351,6 +351,24 @@ namespace ScaleTool.Tests
                     Ui.Click(Ui.Find<Button>(form, "btnNavLogs"));
                     Ui.Until(() => grid.Rows.Count > 0);
                     Assert.Equal(new[] { "熟食秤|部分失败|[2件] 点击查看详情", "生鲜秤|成功|旧" }, rows());
+                    Func<int, string[]> openDetail = row =>
+                    {
+                        string[] detail = null;
+                        Ui.OnDialog(f => f is LogDetailForm, dlg =>
+                        {
+                            detail = dlg.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
+                                .Select(r => r.Cells["colPlu"].Value + " " + r.Cells["colName"].Value + " " + r.Cells["colResult"].Value).ToArray();
+                            dlg.Close();
+                            return true;
+                        });
+                        Priv.Call(grid, "OnCellClick", new DataGridViewCellEventArgs(0, row));
+                        return detail;
+                    };
+                    var goodsDetail = new[] { "PLU0001 苹果 成功", "PLU0002 香蕉 失败" };
+                    // 点表头排序后，点哪行就打开哪行的记录
+                    grid.Sort(grid.Columns["colLogDetail"], System.ComponentModel.ListSortDirection.Descending);
+                    Assert.Equal(new[] { "生鲜秤|成功|旧", "熟食秤|部分失败|[2件] 点击查看详情" }, rows());
+                    Assert.Equal(goodsDetail, openDetail(1));
 
                     Ui.Find<ComboBox>(form, "cmbScaleFilter").SelectedIndex = 1;
                     Ui.Find<Button>(form, "btnLogRefresh").PerformClick();
@@ -360,16 +378,7 @@ namespace ScaleTool.Tests
                     Ui.Find<ComboBox>(form, "cmbScaleFilter").SelectedIndex = 2;
                     Ui.Find<Button>(form, "btnLogRefresh").PerformClick();
                     Ui.Until(() => rows().SequenceEqual(new[] { "熟食秤|部分失败|[2件] 点击查看详情" }));
-                    string[] detail = null;
-                    Ui.OnDialog(f => f is LogDetailForm, dlg =>
-                    {
-                        detail = dlg.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>()
-                            .Select(r => r.Cells["colPlu"].Value + " " + r.Cells["colName"].Value + " " + r.Cells["colResult"].Value).ToArray();
-                        dlg.Close();
-                        return true;
-                    });
-                    Priv.Call(grid, "OnCellClick", new DataGridViewCellEventArgs(0, 0));
-                    Assert.Equal(new[] { "PLU0001 苹果 成功", "PLU0002 香蕉 失败" }, detail);
+                    Assert.Equal(goodsDetail, openDetail(0));
                 });
             }
         }

@@ -173,6 +173,7 @@ namespace ScaleTool.Tests
                 Assert.Equal("店铺名不正确", Assert.Throws<ApiException>(() => ApiClient.Get<object>("/zero")).Message);
                 AppContext.BaseUrl = "http://127.0.0.2:" + Net.FreePort();
                 Assert.Equal(-1, Assert.Throws<ApiException>(() => ApiClient.Get<object>("/zero")).Code);
+                Assert.Equal(-1, Assert.Throws<ApiException>(() => ApiClient.Post<object>("/zero", new { name = "价格" })).Code);
             }
         }
 
