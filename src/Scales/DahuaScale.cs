@@ -63,7 +63,7 @@ namespace ScaleTool.Scales
             int priceFen = (int)Math.Round(priceYuan * 100m);
             // Decimal fen left-padded to 6 digits, e.g. 1234 becomes "001234"; values over 999999
             // fen make the field longer.
-            string priceHex = priceFen.ToString().PadLeft(6, '0');
+            string priceStr = priceFen.ToString().PadLeft(6, '0');
             string lifeStr = shelfLife.ToString().PadLeft(3, '0');
             // Takes the barcode's last 5 characters, or zero-pads a shorter one: "6901234567892"
             // gives "67892", "12" gives "00012".
@@ -77,7 +77,7 @@ namespace ScaleTool.Scales
             // The field order and fixed widths form the command layout; changing any padding
             // shifts every field after it.
             string fullCmd = "!0V" + pluPadded + "A" + bc5
-                           + priceHex + isCounting + "000000"
+                           + priceStr + isCounting + "000000"
                            + lifeStr + ct2
                            + "00000000000000000000000000000000000000000000000000"
                            + "B" + nameEnc
@@ -124,7 +124,7 @@ namespace ScaleTool.Scales
             var sb = new StringBuilder(text.Length);
             foreach (var ch in text)
             {
-                int code = (int)ch;
+                int code = ch;
                 if (code == 32)
                     sb.Append('\u3000');
                 else if (code >= 33 && code <= 126)
@@ -159,7 +159,7 @@ namespace ScaleTool.Scales
             {
                 // Each GBK byte becomes its distance from 160 as two digits, e.g. 0xB0 (176) gives
                 // "16" and ASCII 'A' (65) gives "95".
-                int v = System.Math.Abs((b & 0xFF) - 160);
+                int v = Math.Abs(b - 160);
                 sb.Append(v.ToString("D2"));
             }
             return sb.ToString();
