@@ -21,7 +21,7 @@ namespace ScaleTool
         /// <summary>
         /// 使用嵌入程序集的ICO初始化窗体，并优化界面。
         /// </summary>
-        public LoginForm() : base()
+        public LoginForm()
         {
             InitializeComponent();
             try
@@ -287,7 +287,7 @@ namespace ScaleTool
             {
                 List<LoginAccount> accounts = await Task.Run(() => UserApi.SigninLogin(loginForm));
                 // The button is restored before branching, so the empty-result and cancel paths
-                // leave it usable. SuccessHandleAsync disables it again.
+                // leave it usable. HandleLoginSuccessAsync disables it again.
                 btnLogin.Enabled = true;
                 btnLogin.Text = "登  录";
 
@@ -298,7 +298,7 @@ namespace ScaleTool
                 }
                 if (accounts.Count == 1)
                 {
-                    await this.SuccessHandleAsync(accounts[0].token);
+                    await this.HandleLoginSuccessAsync(accounts[0].token);
                     return;
                 }
                 // Several accounts lead to a choice dialog. If the user cancels or no token is
@@ -307,7 +307,7 @@ namespace ScaleTool
                 {
                     if (select.ShowDialog(this) == DialogResult.OK && !string.IsNullOrEmpty(select.SelectedToken))
                     {
-                        await this.SuccessHandleAsync(select.SelectedToken);
+                        await this.HandleLoginSuccessAsync(select.SelectedToken);
                     }
                 }
             }
@@ -319,7 +319,7 @@ namespace ScaleTool
             }
         }
 
-        private async Task SuccessHandleAsync(string token)
+        private async Task HandleLoginSuccessAsync(string token)
         {
             // The token is stored before the loads below because those API calls run after
             // AppContext.Token is set. It stays stored even if a later load fails.
