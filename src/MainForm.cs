@@ -687,7 +687,7 @@ namespace ScaleTool
             // 
             // pnlNav
             // 
-            this.pnlNav.BackColor = System.Drawing.Color.FromArgb(42, 47, 69);
+            this.pnlNav.BackColor = _navBg;
             this.pnlNav.Controls.Add(this.picNavLogo);
             this.pnlNav.Controls.Add(this.lblNavTitle);
             this.pnlNav.Controls.Add(this.btnNavScales);
@@ -717,7 +717,7 @@ namespace ScaleTool
             btnNavScales.Text = "   秤列表";
             btnNavScales.Font = new Font("Microsoft YaHei", 10f);
             btnNavScales.ForeColor = System.Drawing.Color.White;
-            btnNavScales.BackColor = System.Drawing.Color.FromArgb(42, 47, 69);
+            btnNavScales.BackColor = _navBg;
             btnNavScales.FlatStyle = FlatStyle.Flat;
             btnNavScales.FlatAppearance.BorderSize = 0;
             btnNavScales.TextAlign = ContentAlignment.MiddleLeft;
@@ -730,7 +730,7 @@ namespace ScaleTool
             btnNavLogs.Text = "   秤日志";
             btnNavLogs.Font = new Font("Microsoft YaHei", 10f);
             btnNavLogs.ForeColor = System.Drawing.Color.White;
-            btnNavLogs.BackColor = System.Drawing.Color.FromArgb(42, 47, 69);
+            btnNavLogs.BackColor = _navBg;
             btnNavLogs.FlatStyle = FlatStyle.Flat;
             btnNavLogs.FlatAppearance.BorderSize = 0;
             btnNavLogs.TextAlign = ContentAlignment.MiddleLeft;
