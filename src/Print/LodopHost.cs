@@ -134,8 +134,8 @@ function doPrint(jobJson) {
             _host.Controls.Add(_browser);
 
             // 先创建窗口句柄再导航,否则 ObjectForScripting 赋上去也收不到脚本调用
-            var h = _host.Handle;
-            var h2 = _browser.Handle;
+            _ = _host.Handle;
+            _ = _browser.Handle;
             _browser.ObjectForScripting = new ScriptBridge(this);
             _browser.Navigate(HostUrl);
         }
