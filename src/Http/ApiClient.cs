@@ -11,7 +11,7 @@ namespace ScaleTool.Http
     /// 封装了扫地秤工具对接服务器的HTTP调用
     public static class ApiClient
     {
-        /// Get提交，返回can类型T对象
+        /// Get提交，返回T类型对象
         public static T Get<T>(string path)
         {
             // Can throw ApiException, including code -1 for network or parse failure, or
@@ -19,7 +19,7 @@ namespace ScaleTool.Http
             return Send<T>("GET", path, null);
         }
 
-        /// Post提交，返回can类型T对象
+        /// Post提交，返回T类型对象
         public static T Post<T>(string path, object body)
         {
             return Send<T>("POST", path, body);
