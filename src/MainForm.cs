@@ -522,7 +522,7 @@ namespace ScaleTool
         {
             // Each row carries its entry in Tag, so a row still opens its own entry after the grid
             // is sorted by a column header; clicks on the header (index -1) are ignored.
-            if (e.RowIndex < 0 || e.RowIndex >= _displayedEntries.Count) return;
+            if (e.RowIndex < 0) return;
             using (var dlg = new LogDetailForm((LogEntry)dgvLogs.Rows[e.RowIndex].Tag))
                 dlg.ShowDialog(this);
         }
@@ -553,16 +553,13 @@ namespace ScaleTool
             }
 
             dgvLogs.Rows.Clear();
-            _displayedEntries.Clear();
             // Walks the entries backwards so the newest appear first, assuming GetEntries returns
-            // them oldest first. Entries with Action "ws" are left out of both the grid and the
-            // list, which keeps the indexes aligned.
+            // them oldest first. Entries with Action "ws" are left out of the grid.
             for (int i = entries.Count - 1; i >= 0; i--)
             {
                 var log = entries[i];
                 if (log.Action == "ws") continue;
 
-                _displayedEntries.Add(log);
                 string result;
                 Color rc;
                 switch (log.Result)
@@ -619,7 +616,6 @@ namespace ScaleTool
         private Button btnLogout;
         private Label lblWsStatusLog;
         private Button btnLogoutLog;
-        private readonly List<LogEntry> _displayedEntries = new List<LogEntry>();
         private System.ComponentModel.IContainer components;
         private NotifyIcon trayIcon;
         private ContextMenuStrip trayMenu;
