@@ -43,6 +43,10 @@ namespace ScaleTool
                 // Cleared before Run so a form that closes without queueing a successor ends the
                 // program.
                 PendingForm = null;
+                // Mono's Application.Run does not put the UI sync context back after the first
+                // loop ends, so each form's awaits would resume on a pool thread without this.
+                System.Threading.SynchronizationContext.SetSynchronizationContext(
+                    new WindowsFormsSynchronizationContext());
                 Application.Run(current);
             }
         }
